@@ -52,7 +52,7 @@ namespace InstanceController.WADPerformanceCountersDAL
         public static int AddBatchUpdateEntityItem(object itemToUpdate, WADPerformanceCountersDataServiceContext ctx)
         {
             // if the item already in the batch, ignore it.
-            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToUpdate)))
+            if (ctx.Entities.Any(e => e.Entity == itemToUpdate && e.State != EntityStates.Unchanged))
                 return -1;
 
             int batchItemCount = ctx.Entities.Count;
@@ -81,7 +81,7 @@ namespace InstanceController.WADPerformanceCountersDAL
         {
 
             // if the item already in the batch, ignore it.
-            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToDelete)))
+            if (ctx.Entities.Any(e => e.Entity == itemToDelete && e.State != EntityStates.Unchanged))
                 return -1;
 
             int batchItemCount = ctx.Entities.Count;
