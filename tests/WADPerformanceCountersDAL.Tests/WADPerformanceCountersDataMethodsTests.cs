@@ -7,6 +7,16 @@ namespace InstanceController.WADPerformanceCountersDAL.Tests
     public class WADPerformanceCountersDataMethodsTests : TableTests
     {
         [Fact]
+        public void SavedCounterIsRead()
+        {
+            WADPerformanceCountersDataMethods.SaveWADPerformanceCounters(new WADPerformanceCountersDataModel("01", "a") { Role = "WebRole", CounterValue = 2.5 });
+            WADPerformanceCountersDataModel counter = DataSource.Read("01", "a");
+            Assert.Equal("a", counter.RowKey);
+            Assert.Equal("WebRole", counter.Role);
+            Assert.Equal(2.5, counter.CounterValue);
+        }
+
+        [Fact]
         public void RetrieveGivesTheRoleCounterWithinTheSpan()
         {
             DateTime timestamp = new DateTime(2026, 12, 1, 10, 30, 45);
@@ -51,11 +61,11 @@ namespace InstanceController.WADPerformanceCountersDAL.Tests
         }
 
         [Fact]
-        public void ClearAllTableRowsLeavesNoRow()
+        public void ClearAllTableRowsCountsWhatItRemoves()
         {
             foreach (string key in new[] { "01a", "01b", "01c", "02a", "02b" })
                 DataSource.Create(Counter(key.Substring(0, 2), key.Substring(2)));
-            WADPerformanceCountersDataMethods.ClearAllTableRows();
+            Assert.Equal(5, WADPerformanceCountersDataMethods.ClearAllTableRows());
             Assert.Empty(DataSource.Read());
         }
     }

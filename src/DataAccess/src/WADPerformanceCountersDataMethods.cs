@@ -16,6 +16,7 @@ namespace InstanceController.WADPerformanceCountersDAL
         /// <param name="theDataModel">WADPerformanceCountersDataModel to save</param>
         public static void SaveWADPerformanceCounters(WADPerformanceCountersDataModel theDataModel)
         {
+            WADPerformanceCountersDataSource.Create(theDataModel);
         }
         /// <summary>
         /// WADPerformanceCounters the specified resulting entity.

@@ -288,6 +288,7 @@ namespace InstanceController.WADPerformanceCountersDAL
 
             if (itemToDelete == null)
                 return totalItemsRemoved;
+            totalItemsRemoved = 0;
 
             _projectDataServiceContext.MergeOption = MergeOption.OverwriteChanges; // NOTE: other ones do not work / are not implemented
             string partitionKey = itemToDelete.PartitionKey;
