@@ -16,14 +16,15 @@ namespace WADPerformanceCountersExample
 
             DateTime now = DateTime.Now;
             DateTime minute = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
+            string deploymentId = "deployment" + now.Ticks; // each run a deployment of its own
             var saved = new List<WADPerformanceCountersDataModel>();
             for (int i = 0; i < 3; i++)
             {
                 // WAD keys: "0" and the minute's UTC ticks; deployment__role__instance__counter.
                 DateTime at = minute.AddMinutes(-i);
-                var counter = new WADPerformanceCountersDataModel("0" + at.ToUniversalTime().Ticks, "deployment1__WebRole__WebRole_IN_0__cpu")
+                var counter = new WADPerformanceCountersDataModel("0" + at.ToUniversalTime().Ticks, deploymentId + "__WebRole__WebRole_IN_0__cpu")
                 {
-                    DeploymentId = "deployment1",
+                    DeploymentId = deploymentId,
                     Role = "WebRole",
                     RoleInstance = "WebRole_IN_0",
                     CounterName = @"\Processor(_Total)\% Processor Time",
@@ -32,17 +33,17 @@ namespace WADPerformanceCountersExample
                 WADPerformanceCountersDataMethods.SaveWADPerformanceCounters(counter);
                 saved.Add(counter);
             }
-            Print("Saved and retrieved", Retrieve(minute));
+            Print("Saved and retrieved", Retrieve(deploymentId, minute));
 
             saved[0].CounterValue = 99;
             WADPerformanceCountersDataMethods.UpdateWADPerformanceCounters(saved[0], true);
             Console.WriteLine("Deleted: " + WADPerformanceCountersDataMethods.DeleteWADPerformanceCounters(saved[2], true, false));
-            Print("After updating the newest and deleting the oldest", Retrieve(minute));
+            Print("After updating the newest and deleting the oldest", Retrieve(deploymentId, minute));
         }
 
-        private static List<WADPerformanceCountersDataModel> Retrieve(DateTime minute)
+        private static List<WADPerformanceCountersDataModel> Retrieve(string deploymentId, DateTime minute)
         {
-            return WADPerformanceCountersDataMethods.RetrievePerformanceCounterValues("deployment1", "WebRole", minute, @"\Processor(_Total)\% Processor Time", 5);
+            return WADPerformanceCountersDataMethods.RetrievePerformanceCounterValues(deploymentId, "WebRole", minute, @"\Processor(_Total)\% Processor Time", 5);
         }
 
         private static void Print(string title, List<WADPerformanceCountersDataModel> counters)
