@@ -26,12 +26,12 @@ namespace InstanceController.WADPerformanceCountersDAL.Tests
         }
 
         [Fact]
-        public void ReadOfAMissingKeyGivesTheFirstRow()
+        public void ReadOfAMissingKeyGivesNull()
         {
             Assert.Null(DataSource.Read("01", "a"));
             DataSource.Create(Counter("02", "a"));
             DataSource.Create(Counter("01", "b"));
-            Assert.Equal("01b", DataSource.Read("01", "a").PartitionKey + DataSource.Read("01", "a").RowKey);
+            Assert.Null(DataSource.Read("01", "a"));
             Assert.Null(DataSource.Read("01", ""));
         }
 

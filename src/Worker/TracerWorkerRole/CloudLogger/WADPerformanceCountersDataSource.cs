@@ -152,8 +152,7 @@ namespace InstanceController.WADPerformanceCountersDAL
             }
             catch (Exception)
             {
-                projectsFromStorage = (from c in _projectDataServiceContext.WADPerformanceCountersTable
-                                       select c).FirstOrDefault();
+                projectsFromStorage = null;
             }
             return projectsFromStorage;
         }
@@ -171,7 +170,7 @@ namespace InstanceController.WADPerformanceCountersDAL
 
             while (true)
             {
-                WADPerformanceCountersDataModel oneItem = Read("0", "0");
+                WADPerformanceCountersDataModel oneItem = Read().FirstOrDefault();
                 if (oneItem == null)
                     break;
 
