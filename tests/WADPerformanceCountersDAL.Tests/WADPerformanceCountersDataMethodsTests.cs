@@ -26,6 +26,8 @@ namespace InstanceController.WADPerformanceCountersDAL.Tests
             DataSource.Create(Counter(minutesBefore(2), "dep__role__2", "memory"));
             DataSource.Create(Counter(minutesBefore(4), "dep__role__3"));
             DataSource.Create(Counter(minutesBefore(1), "dep__other__4"));
+            DataSource.Create(Counter(minutesBefore(1), "dep__role2__6"));
+            DataSource.Create(Counter(minutesBefore(1), "depot__role__7"));
             DataSource.Create(Counter("0" + timestamp.ToUniversalTime().Ticks, "dep__role__5"));
 
             Assert.Equal(new[] { "dep__role__1", "dep__role__0" },

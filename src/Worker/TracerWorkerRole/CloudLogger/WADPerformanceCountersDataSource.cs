@@ -361,7 +361,8 @@ namespace InstanceController.WADPerformanceCountersDAL
                 var extractedTable = selectedTable.Where(perfCounterEntry =>   
                                                    perfCounterEntry.PartitionKey.CompareTo(string.Format("0{0}", t2)) >= 0 && // lower bound of start/end timestamp
                                                    perfCounterEntry.PartitionKey.CompareTo(string.Format("0{0}", t1)) <= 0 && // upper bound of start/end timestamp
-                                                   perfCounterEntry.RowKey.CompareTo(string.Format("{0}__{1}", deploymentId, roleName)) >= 0 && // IGNORE RoleInstance while reading;
+                                                   perfCounterEntry.RowKey.CompareTo(string.Format("{0}__{1}__", deploymentId, roleName)) >= 0 && // IGNORE RoleInstance while reading;
+                                                   perfCounterEntry.RowKey.CompareTo(string.Format("{0}__{1}_`", deploymentId, roleName)) < 0 && // '`' follows '_': end of the role's rows
                                                    perfCounterEntry.CounterName.CompareTo(counterName) == 0);
 
                 projectsFromStorage = extractedTable;
