@@ -73,6 +73,17 @@ namespace InstanceController.WADPerformanceCountersDAL.Tests
         }
 
         [Fact]
+        public void BatchHoldsAtMostAHundredEntities()
+        {
+            int count = 0;
+            for (int i = 0; i < 101; i++)
+                count = DataSource.AddInsertToBatch(Counter("01", i.ToString("000")));
+            Assert.Equal(100, count);
+            Assert.True(DataSource.CommitBatch());
+            Assert.Equal(100, DataSource.Read("01").Count());
+        }
+
+        [Fact]
         public void BatchIsAllOrNothing()
         {
             Assert.False(DataSource.CommitBatch());
