@@ -193,8 +193,7 @@ namespace InstanceController.WADPerformanceCountersDAL
             if (storageAccount == null)
                 return false;
 
-            bool retFlag = storageAccount.CreateCloudTableClient().DeleteTableIfExist(azureTableName);
-            return retFlag;
+            return storageAccount.CreateCloudTableClient().DeleteTableIfExist(azureTableName);
         }
 
         public static List<string> GetListOfAzureTables ()

@@ -109,9 +109,9 @@ namespace InstanceController.WADPerformanceCountersDAL
                 return false;
 
 
-            DataServiceResponse bacthResult = ctx.SaveChanges(SaveChangesOptions.Batch);
+            DataServiceResponse batchResult = ctx.SaveChanges(SaveChangesOptions.Batch);
 
-            if (bacthResult.BatchStatusCode != 202)
+            if (batchResult.BatchStatusCode != 202)
             {
                 // means there was a failure
                 retValue = false;
