@@ -314,7 +314,6 @@ namespace InstanceController.WADPerformanceCountersDAL
                     _projectDataServiceContext.DeleteObject(item);
                 }
 
-                int count = _projectDataServiceContext.Entities.Count;
                 _projectDataServiceContext.SaveChanges(SaveChangesOptions.Batch);
 
                 totalItemsRemoved += projectsList.Count();
@@ -357,15 +356,12 @@ namespace InstanceController.WADPerformanceCountersDAL
 
             try
             {
-                var selectedTable = _projectDataServiceContext.WADPerformanceCountersTable;
-                var extractedTable = selectedTable.Where(perfCounterEntry =>   
+                projectsFromStorage = _projectDataServiceContext.WADPerformanceCountersTable.Where(perfCounterEntry =>
                                                    perfCounterEntry.PartitionKey.CompareTo(string.Format("0{0}", t2)) >= 0 && // lower bound of start/end timestamp
                                                    perfCounterEntry.PartitionKey.CompareTo(string.Format("0{0}", t1)) <= 0 && // upper bound of start/end timestamp
                                                    perfCounterEntry.RowKey.CompareTo(string.Format("{0}__{1}__", deploymentId, roleName)) >= 0 && // IGNORE RoleInstance while reading;
                                                    perfCounterEntry.RowKey.CompareTo(string.Format("{0}__{1}_`", deploymentId, roleName)) < 0 && // '`' follows '_': end of the role's rows
                                                    perfCounterEntry.CounterName.CompareTo(counterName) == 0);
-
-                projectsFromStorage = extractedTable;
             }
             catch (Exception)
             {
