@@ -8,7 +8,7 @@ namespace InstanceController.WADPerformanceCountersDAL
     public static class WADPerformanceCountersBatchOperation
     {
         // maximum # of entities that allowed in a batch
-        private const int MaxEntityCount = 100;
+        internal const int MaxEntityCount = 100;
 
 
 

@@ -302,7 +302,7 @@ namespace InstanceController.WADPerformanceCountersDAL
 
                 projectsList = projectsFromStorage.AsTableServiceQuery()
                                                      .Execute()
-                                                     .Take(100)
+                                                     .Take(WADPerformanceCountersBatchOperation.MaxEntityCount)
                                                      .ToList();
                       
 
@@ -318,7 +318,7 @@ namespace InstanceController.WADPerformanceCountersDAL
 
                 totalItemsRemoved += projectsList.Count();
 
-            } while (projectsList.Count() >= 100);
+            } while (projectsList.Count() >= WADPerformanceCountersBatchOperation.MaxEntityCount);
 
             return totalItemsRemoved;
         }
